@@ -144,7 +144,7 @@ namespace LantaDor
         /// Prefers the folder of the running game process and falls back to the configured default
         /// folder.
         /// </summary>
-        public static LastFileOperationModel GetLastestTestStatsLua(int processScanDelay)
+        public static LastFileOperationModel GetLastestTestStatsLua(int processScanDelay = 10000)
         {
             return GetLastestTestStatsLua(GamePathFromGameProcess(processScanDelay)) ?? GetLastestTestStatsLua(Options.DefaultSS);
         }

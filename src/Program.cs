@@ -1,6 +1,6 @@
 using Communication;
-using GarnoTec.Api.Server;
-using GarnoTec.Api.VLANServer;
+using DowOnline.Api.Server;
+using DowOnline.Api.VLANServer;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Serilog.Events;

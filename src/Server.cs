@@ -1,10 +1,7 @@
 using Communication;
 using Communication.RESTAPI;
-using Communication.SecureChannel;
-using Communication.VLANServer;
 using DowOnline.Api.Server;
 using DowOnline.Api.VLANServer;
-using LantaDor.Utility;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using System;
@@ -298,7 +295,7 @@ namespace LantaDor
         public static async Task<OnlineState> GetOnlineState()
             => await hc.GetOnlineState();
 
-        public static async Task<ModDescription> DownloadModDescription(int id, int lang)
+        public static async Task<ModDescription> DownloadModDescription(int id, int lang = 0)
             => await hc.DownloadModDescription(new GetModDescriptionRequest()
             {
                 id = id,

@@ -17,7 +17,7 @@ namespace LantaDor.Models
         public bool Done { get; set; }
 
         public ProgressTaskModel() {}
-        public ProgressTaskModel(float progress, string operation, string name, bool done)
+        public ProgressTaskModel(float progress, string operation, string name, bool done = false)
         {
             Progress = progress;
             Operation = operation;

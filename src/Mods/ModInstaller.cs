@@ -186,6 +186,16 @@ namespace LantaDor.Mods
             return returns;
         }
 
+        /// <summary>
+        /// Waits for the uninstall that Uninstall() starts.
+        /// </summary>
+        async Task IModInstaller.Uninstall()
+        {
+            var progress = Uninstall();
+            while (!progress.Done)
+                await Task.Delay(1);
+        }
+
         public static async Task<ModContent> GetContent(Id32 hash, string archPath)
         {
             string curDescFileName = hash.ToHEXString();

@@ -14,7 +14,7 @@ namespace LantaDor.Services
             var allAppsDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu) + "\\Programs\\DowOnline";
             DeleteFileAndLogInfo(allAppsDataPath + "\\DowOnline.LNK");
 
-            if (Config.dowOnlineFolder.Equals(Environment.CurrentDirectory,StringComparison.OrdinalIgnoreCase))
+            if (System.IO.Path.TrimEndingDirectorySeparator(Config.dowOnlineFolder).Equals(Environment.CurrentDirectory,StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }

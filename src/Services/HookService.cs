@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using DowOnline.Api.Server;
 using DowOnline.HookContent;
 using DowOnline.HookContent.Games.DawnOfWarSoulstorm.Overlay.Models;
-using LantaDor.Extensions;
 using LantaDor.Games.DawnOfWarSoulstorm;
 using Serilog;
 

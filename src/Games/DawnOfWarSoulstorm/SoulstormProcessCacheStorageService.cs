@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using LantaDor.WinApi;
+using Serilog;
 
 namespace LantaDor.Games.DawnOfWarSoulstorm
 {
@@ -48,6 +51,50 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
 
 		private SoulstormProcessCacheStorageService()
 		{
+		}
+
+		/// <summary>
+		/// Opens the process once per process id, closing the handle of the one before, and reads
+		/// the module addresses. A failure leaves the fields unset, and the next call tries again.
+		/// </summary>
+		public void EnsureProcessCache(Process process)
+		{
+			lock (_locker)
+			{
+				if (process.Id == _lastProcessId && AllFieldsProperlyInitialized())
+					return;
+
+				if (process.Id != _lastProcessId)
+					FogDisabled = null;
+				if (OpenProcessHandle != IntPtr.Zero)
+					Externs.CloseHandle(OpenProcessHandle);
+				_lastProcessId = process.Id;
+				OpenProcessHandle = IntPtr.Zero;
+				SoulstormExeBaseAddr = IntPtr.Zero;
+				WxpmodDllBaseAddr = IntPtr.Zero;
+				MainModuleFileName = null;
+				try
+				{
+					OpenProcessHandle = Externs.OpenProcess(Externs.ProcessMemoryAccess, false, process.Id);
+					MainModuleFileName = process.MainModule.FileName;
+					SoulstormExeBaseAddr = process.MainModule.BaseAddress;
+					foreach (ProcessModule module in process.Modules)
+					{
+						if (string.Equals(module.ModuleName, "wxpmod.dll", StringComparison.OrdinalIgnoreCase))
+							WxpmodDllBaseAddr = module.BaseAddress;
+					}
+				}
+				catch (Exception e)
+				{
+					Log.Error(e, "Could not read the game process");
+				}
+			}
+		}
+
+		public bool AllFieldsProperlyInitialized()
+		{
+			return OpenProcessHandle != IntPtr.Zero && SoulstormExeBaseAddr != IntPtr.Zero
+				&& WxpmodDllBaseAddr != IntPtr.Zero && MainModuleFileName != null;
 		}
 
 		protected virtual void Dispose(bool disposing)

@@ -10,5 +10,5 @@ namespace LantaDor.Sniffing.RawSockets;
 public class FakeSocketModel
 {
     public UdpClient UdpClient { get; set; } = null!;
-    public VirtualIPEndPointModel Ipep { get; set; } = null!;
+    public VirtualIPEndPointModel Ipep { get; set; }
 }

@@ -1,0 +1,10 @@
+namespace LantaDor.Games.DawnOfWarSoulstorm.ConsoleReader
+{
+	public enum ConsoleReaderEvent
+	{
+		PlayerJoined,
+		PlayerLeft,
+		GameStartLoading,
+		GameStarted
+	}
+}

@@ -11,7 +11,7 @@ namespace LantaDor
         {
             base.OnStartup(e);
             ResourceService.SetLanguage(Options.Lang);
-            ShowMainWindow(Program.RootServiceProvider.GetRequiredService<MainViewModel>());
+            ShowMainWindow(ActivatorUtilities.CreateInstance<MainViewModel>(Program.RootServiceProvider));
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using LantaDor.Games.DawnOfWarSoulstorm;
 using LantaDor.Network.UDP;
 using LantaDor.Services;
 using LantaDor.Sniffing.RawSockets;
-using LantaDor.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace LantaDor
@@ -12,7 +11,8 @@ namespace LantaDor
     {
         /// <summary>
         /// Everything the program resolves or injects. The relay client is transient: the
-        /// singletons that take one are resolved from the root provider.
+        /// singletons that take one are resolved from the root provider. App creates the main
+        /// window's view model from these, so that no WPF type is named here.
         /// </summary>
         public void ConfigureServices(IServiceCollection services)
         {
@@ -35,7 +35,6 @@ namespace LantaDor
             services.AddSingleton<HookService>();
             services.AddSingleton<AuthorizationService>();
             services.AddSingleton<StatisticsService>();
-            services.AddTransient<MainViewModel>();
         }
     }
 }

@@ -13,6 +13,8 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Communication;
+using Communication.Enums;
+using Communication.RESTAPI;
 using LantaDor.Annotations;
 using LantaDor.Models;
 using LantaDor.Mods;
@@ -120,6 +122,10 @@ namespace LantaDor.ViewModels
             try
             {
                 installedMods = new ModFinder().FindMods(currentPath);
+                EnsureModStorage(currentPath);
+                var maps = Task.Run(() => Server.GetMods(new ModListRequest { ModType = ModType.Map })).Result;
+                foreach (var map in maps)
+                    ModList.Add(Task.Run(() => VerifyModInstallation(new ModModel(map, null, null, false))).Result);
             }
             catch (AggregateException x) when (x.InnerException.GetType() == typeof(HttpRequestException))
             {
@@ -231,6 +237,68 @@ namespace LantaDor.ViewModels
             ModList[modId] = await this.VerifyModInstallation(modModel);
 
 #pragma warning restore 4014
+        }
+
+        private ModModel _selectedMod;
+
+        /// <summary>
+        /// Selecting a map shows its name, description and preview.
+        /// </summary>
+        public ModModel SelectedMod
+        {
+            get { return _selectedMod; }
+            set
+            {
+                _selectedMod = value;
+                ModName = value?.Name;
+                ModDescription = value?.Desc;
+                ModPreview = null;
+                if (value != null)
+                    ShowPreview(value.ModDescription.Id);
+            }
+        }
+
+        private async void ShowPreview(int modId)
+        {
+            try
+            {
+                using (var bitmap = await GetImageFromMap(modId))
+                using (var png = new MemoryStream())
+                {
+                    if (bitmap == null || SelectedMod?.ModDescription.Id != modId)
+                        return;
+                    bitmap.Save(png, ImageFormat.Png);
+                    ModPreview = UIHelper.ToImage(png.ToArray());
+                }
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "error while loading map preview");
+            }
+        }
+
+        private ICommand _installAll;
+        public ICommand InstallAllCommand => _installAll ?? (_installAll = new CommandButton(InstallAll, null));
+
+        /// <summary>
+        /// Installs every map that is not installed yet, then checks each row again.
+        /// </summary>
+        private async void InstallAll(object _)
+        {
+            string installPath = CurrentPath.TrimEnd('\\') + @"\" + Constants.MapPath;
+            var notInstalled = ModList.Where(m => !m.UninstallActive).Select(m => m.ModDescription.Id).ToList();
+            try
+            {
+                IsInstallingMod = true;
+                await new GuiAllMapsInstaller(notInstalled, installPath).Install();
+                for (int i = 0; i < ModList.Count; i++)
+                    ModList[i] = await VerifyModInstallation(ModList[i]);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "error while installing all maps");
+            }
+            IsInstallingMod = false;
         }
 
         [NotifyPropertyChangedInvocator]

@@ -1,0 +1,2 @@
+MaxDistance = 90
+DefaultDistance = 45

@@ -1,0 +1,2 @@
+Rain = false
+Snow = false

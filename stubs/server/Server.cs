@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Communication;
 using Communication.DowPackets;
@@ -25,6 +26,10 @@ namespace StandInServer
         public Relay Relay { get; }
         /// <summary>Every log line received from clients.</summary>
         public ConcurrentQueue<string> ClientLog { get; } = new ConcurrentQueue<string>();
+
+        /// <summary>How many files GetStorageFiles has sent.</summary>
+        public int StorageFilesServed => _storageFilesServed;
+        private int _storageFilesServed;
 
         public string SiteAddress { get; }
         public int RelayPort => Relay.Port;
@@ -172,6 +177,7 @@ namespace StandInServer
         {
             var reader = new Deserializer(input);
             var hashes = Enumerable.Range(0, reader.ReadInt32()).Select(_ => reader.ReadId32().ToHEXString()).ToList();
+            Interlocked.Add(ref _storageFilesServed, hashes.Count);
             var output = new MemoryStream();
             using (var writer = new Serializer(output))
             {

@@ -23,8 +23,9 @@ namespace LantaDor.Tests
 
         static TestClient()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "localappdata"));
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+            // Special folders that don't exist read as empty here: they are made first.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "localappdata")).FullName);
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home", "Desktop")).Parent.FullName);
             GameFolder = NewGameFolder("game");
             File.WriteAllText(GameFolder + @"\warnings.log", "");
             ModStorage = Directory.CreateDirectory(Path.Combine(Root, "modstorage")).FullName;
@@ -41,6 +42,16 @@ namespace LantaDor.Tests
             StandIn = standin::StandInServer.Server.Start(Path.Combine(AppContext.BaseDirectory, "data"), Version.IntVersion);
             Program.SetupServices();
             Program.RunBackgroundServices();
+            AppDomain.CurrentDomain.ProcessExit += (_, __) =>
+            {
+                try
+                {
+                    Directory.Delete(Root, true);
+                }
+                catch (IOException)
+                {
+                }
+            };
         }
 
         public static void EnsureStarted()

@@ -36,6 +36,8 @@ namespace LantaDor.Tests
                 "ssloc=0" + GameFolder,
                 "defssloc=" + GameFolder,
                 "modstorage=" + ModStorage,
+                // The alert's sound player is WPF's, which does not run here.
+                "lobbysoundalert=False",
                 "version=" + Version.StructuredVersion,
             });
 
@@ -82,6 +84,11 @@ namespace LantaDor.Tests
             }
             return true;
         }
+    }
+
+    class DebugSink : Serilog.Core.ILogEventSink
+    {
+        public void Emit(Serilog.Events.LogEvent e) { lock (this) File.AppendAllText("/tmp/testlog.txt", e.RenderMessage() + " " + e.Exception + "\n"); }
     }
 
     public abstract class ClientTest

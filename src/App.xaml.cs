@@ -11,28 +11,19 @@ namespace LantaDor
         {
             base.OnStartup(e);
             ResourceService.SetLanguage(Options.Lang);
-            ShowMainWindow(ActivatorUtilities.CreateInstance<MainViewModel>(Program.RootServiceProvider));
+            MainWindow = new MainWindow { DataContext = ActivatorUtilities.CreateInstance<MainViewModel>(Program.RootServiceProvider) };
+            MainWindow.Show();
         }
 
         /// <summary>
-        /// Stores the language and opens the main window again in it: "Russian", "Spanish", or
+        /// Stores the language and shows the open windows in it: "Russian", "Spanish", or
         /// anything else for English.
         /// </summary>
         public static void SetLanguage(string lang)
         {
             Options.Lang = lang;
             ResourceService.SetLanguage(lang);
-
-            var oldWindow = Current.MainWindow;
-            ShowMainWindow(oldWindow?.DataContext);
-            oldWindow?.Close();
-        }
-
-        private static void ShowMainWindow(object viewModel)
-        {
-            var window = new MainWindow { DataContext = viewModel };
-            Current.MainWindow = window;
-            window.Show();
+            LocExtension.Refresh();
         }
     }
 }

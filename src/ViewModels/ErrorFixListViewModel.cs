@@ -25,17 +25,15 @@ namespace LantaDor.ViewModels
             FixCommand = new CommandButton(Fix);
         }
 
-        /// <summary>Checks each fix in turn and adds its row; progress, when given, follows the checks.</summary>
-        protected async Task CheckAll(ProgressTaskModel progress = null)
+        /// <summary>Checks each fix in turn and adds its row; progress follows the checks.</summary>
+        protected async Task CheckAll(ProgressTaskModel progress)
         {
             for (int i = 0; i < _fixes.Length; i++)
             {
-                if (progress != null)
-                    progress.Operation = ResourceService.GetString(_fixes[i].Name);
+                progress.Operation = ResourceService.GetString(_fixes[i].Name);
                 await _fixes[i].UpdateStatus();
                 Rows.Add(new ErrorFixModel(_fixes[i]));
-                if (progress != null)
-                    progress.Progress = (i + 1) / (float)_fixes.Length;
+                progress.Progress = (i + 1) / (float)_fixes.Length;
             }
         }
 

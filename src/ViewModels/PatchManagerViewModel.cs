@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Communication;
 using LantaDor.ErrorFix;
+using LantaDor.Models;
 
 namespace LantaDor.ViewModels
 {
@@ -19,7 +20,7 @@ namespace LantaDor.ViewModels
         public static async Task<PatchManagerViewModel> Create(string path)
         {
             var viewModel = new PatchManagerViewModel(path);
-            await viewModel.CheckAll();
+            await viewModel.CheckAll(new ProgressTaskModel());
             return viewModel;
         }
     }

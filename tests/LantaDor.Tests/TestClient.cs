@@ -86,11 +86,6 @@ namespace LantaDor.Tests
         }
     }
 
-    class DebugSink : Serilog.Core.ILogEventSink
-    {
-        public void Emit(Serilog.Events.LogEvent e) { lock (this) File.AppendAllText("/tmp/testlog.txt", e.RenderMessage() + " " + e.Exception + "\n"); }
-    }
-
     public abstract class ClientTest
     {
         protected ClientTest()

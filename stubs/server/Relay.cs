@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Communication.OnlineState;
 using DowOnline.Api.VLANServer;
+using LantaDor.Sniffing.RawSockets;
 
 namespace StandInServer
 {
@@ -151,27 +152,22 @@ namespace StandInServer
             return BinaryPrimitives.ReadUInt32LittleEndian(new byte[] { 127, (byte)(host >> 16), (byte)(host >> 8), (byte)host });
         }
 
+        private static readonly SoulstormHostPacketService s_hostPackets = new SoulstormHostPacketService();
+
         /// <summary>
-        /// A game's host announcement: the host name's length at byte 44 and its UTF-16 text from
-        /// byte 48, then the map name's length and text, and 17 bytes on the host's address, whose
-        /// port is 6112.
+        /// A game's host announcement, as the client tells it: the host name's length at byte 44
+        /// and its UTF-16 text from byte 48, then the map name's length and text.
         /// </summary>
         private static bool TryReadHostAnnouncement(byte[] data, out OpenGame game)
         {
             game = null;
-            if (data == null || data.Length <= 44)
+            if (data == null || !s_hostPackets.IsHostPacket(data))
                 return false;
             var nameLength = data[44] * 2;
-            if (data.Length <= 48 + nameLength)
-                return false;
-            var mapLength = data[48 + nameLength] * 2;
-            var ipPos = 69 + nameLength + mapLength;
-            if (data.Length < ipPos + 6 || data[ipPos + 4] != 224 || data[ipPos + 5] != 23)
-                return false;
             game = new OpenGame
             {
                 gameName = Encoding.Unicode.GetString(data, 48, nameLength),
-                map = Encoding.Unicode.GetString(data, 52 + nameLength, mapLength),
+                map = Encoding.Unicode.GetString(data, 52 + nameLength, data[48 + nameLength] * 2),
             };
             return true;
         }

@@ -53,6 +53,8 @@ namespace LantaDor
         {
             try
             {
+                // A ModInstaller's pipeline runs once, so each install builds a fresh one.
+                installer = null;
                 await EnsureModInfo();
                 var spaceResult = installer.CheckFreeSpace(modDescr.PackedSize, modDescr.UnpackedSize);
                 if (spaceResult != null)
@@ -142,8 +144,8 @@ namespace LantaDor
         }
 
         /// <summary>
-        /// Lazily fills modDescr and installer once. On failure it only logs and shows a message,
-        /// so installer may still be null for the caller.
+        /// Lazily fills modDescr once, and installer whenever it is null. On failure it only logs
+        /// and shows a message, so installer may still be null for the caller.
         /// </summary>
         async Task EnsureModInfo()
         {

@@ -12,8 +12,8 @@ namespace LantaDor
 
         public static CultureInfo Culture { get; private set; } = CultureInfo.InvariantCulture;
 
-        /// <summary>Null for a null key or a key that has no text.</summary>
-        public static string GetString(string key) => key == null ? null : s_strings.GetString(key, Culture);
+        /// <summary>Null for a null key; the key itself when no text has it.</summary>
+        public static string GetString(string key) => key == null ? null : s_strings.GetString(key, Culture) ?? key;
 
         /// <summary>Takes a language name of Options.Lang: "Russian", "Spanish", anything else is English.</summary>
         public static void SetLanguage(string lang)

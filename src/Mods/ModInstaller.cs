@@ -148,7 +148,7 @@ namespace LantaDor.Mods
                 {
                     float progress = 0;
 
-                    var files = content.files.Where(x => x.Value.deleteOnUninstall).ToArray();
+                    var files = content.files.Where(x => x.Value != null && x.Value.deleteOnUninstall).ToArray();
                     var modFolders = content.folders.Where(x => x.Value == FolderType.INSTALLABLE_MOD).ToArray();
                     Array.Sort(modFolders, (a, b) => -a.Key.Length.CompareTo(b.Key.Length));
 

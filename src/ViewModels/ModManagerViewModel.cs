@@ -285,10 +285,10 @@ namespace LantaDor.ViewModels
         /// </summary>
         private async void InstallAll(object _)
         {
-            string installPath = CurrentPath.TrimEnd('\\') + @"\" + Constants.MapPath;
             var notInstalled = ModList.Where(m => !m.UninstallActive).Select(m => m.ModDescription.Id).ToList();
             try
             {
+                string installPath = CurrentPath.TrimEnd('\\') + @"\" + Constants.MapPath;
                 IsInstallingMod = true;
                 await new GuiAllMapsInstaller(notInstalled, installPath).Install();
                 for (int i = 0; i < ModList.Count; i++)

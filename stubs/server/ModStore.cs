@@ -86,6 +86,13 @@ namespace StandInServer
                     mod.LastWrite = written;
             }
 
+            // The folders between an INSTALLABLE_MOD folder and its files are listed too, or the
+            // client's StrictFilesDeleter deletes them while the mod installs.
+            foreach (var modFolder in mod.Folders.Where(f => f.Value == FolderType.INSTALLABLE_MOD).Select(f => f.Key))
+                foreach (var file in content.files.Keys.Where(k => k.StartsWith(modFolder + "\\", StringComparison.OrdinalIgnoreCase)))
+                    for (var end = file.LastIndexOf('\\'); end > modFolder.Length; end = file.LastIndexOf('\\', end - 1))
+                        content.folders.TryAdd(file.Substring(0, end), FolderType.GAME_FOLDER);
+
             var serialized = new MemoryStream();
             using (var writer = new Serializer(serialized))
                 content.Serialize(writer);

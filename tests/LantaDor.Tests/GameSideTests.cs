@@ -48,7 +48,7 @@ namespace LantaDor.Tests
             $"\t\tPName = \"{winner}\",",
             "\t\tPRace = \"space_marine_race\",",
             "\t\tPTeam = 1,",
-            "\t\tPFnlState = 0,",
+            "\t\tPFnlState = 5,",
             "\t},",
             "\tplayer_1 = ",
             "\t{",
@@ -62,7 +62,7 @@ namespace LantaDor.Tests
             $"\t\tPName = \"{winner} Ally\",",
             "\t\tPRace = \"eldar_race\",",
             "\t\tPTeam = 1,",
-            "\t\tPFnlState = 0,",
+            "\t\tPFnlState = 5,",
             "\t},",
             "}",
         };

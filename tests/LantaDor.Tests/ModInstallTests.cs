@@ -109,13 +109,15 @@ namespace LantaDor.Tests
             var folder = NewFolder("game");
             var modFolder = Directory.CreateDirectory(folder + @"\Engine\Locale\Russian").FullName;
             File.WriteAllText(Path.Combine(modFolder, "extra.txt"), "not the mod's");
-            IModInstaller installer = await Installer(RuFontId, folder, NewFolder("storage"));
+            var installer = await Installer(RuFontId, folder, NewFolder("storage"));
+            // A file that must not exist has no description.
+            installer.content.files[@"Engine\Locale\Russian\stale.txt"] = null;
 
             await installer.Install();
             Assert.False(File.Exists(Path.Combine(modFolder, "extra.txt")));
             Assert.True(await installer.VerifySlow());
 
-            await installer.Uninstall();
+            await ((IModInstaller)installer).Uninstall();
             Assert.False(await installer.VerifyFast());
             Assert.Equal(0, await installer.VerifyFastCount());
             Assert.False(Directory.Exists(modFolder));

@@ -6,12 +6,12 @@ namespace DowOnline.HookContent.Games.DawnOfWarSoulstorm.Services
 {
     /// <summary>
     /// Reads the game's testStats.lua: a GSGameStats table with one player_N table per player,
-    /// holding its name (PName), team (PTeam), race (PRace) and final state (PFnlState, 0 for a
-    /// player who won).
+    /// holding its name (PName), team (PTeam), race (PRace) and final state (PFnlState, 5 for a
+    /// player who won, 1 for one who lost).
     /// </summary>
     public class TestStartLuaParserService
     {
-        private const int WonState = 0;
+        private const int WonState = 5;
 
         private static readonly Regex s_playerStart = new Regex(@"^\s*player_\d+\s*=");
         private static readonly Regex s_field = new Regex(@"^\s*(\w+)\s*=\s*(.*?)\s*,?\s*$");

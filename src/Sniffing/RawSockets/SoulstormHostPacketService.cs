@@ -25,7 +25,7 @@ public class SoulstormHostPacketService
         // Example: name 5, second field 3 gives ipPos = 69 + 10 + 6 = 85.
         var ipPos = 69 + hostNameLength * 2 + unkLength * 2;
         // Bytes 224, 23 after the address are the little-endian port 6112.
-        if (data.Length > ipPos + 6 && data[ipPos + 4] == 224 && data[ipPos + 5] == 23) //Port validation just to be sure we got the right 4 bytes
+        if (data.Length >= ipPos + 6 && data[ipPos + 4] == 224 && data[ipPos + 5] == 23) //Port validation just to be sure we got the right 4 bytes
         {
             // Written least-significant byte first.
             data[ipPos] = (byte)(virtualIp & 0xFF);

@@ -30,7 +30,7 @@ namespace LantaDor.Views
         {
             public event PropertyChangedEventHandler PropertyChanged;
 
-            public string this[string key] => ResourceService.GetString(key) ?? key;
+            public string this[string key] => ResourceService.GetString(key);
 
             public void Refresh() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(Binding.IndexerName));
         }

@@ -31,7 +31,7 @@ namespace LantaDor.Views
         {
             TaskList.ItemsSource = _tasks.Where(t => t != null).Select(t => new
             {
-                Name = ResourceService.GetString(t.Name) ?? t.Name,
+                Name = ResourceService.GetString(t.Name),
                 t.Operation,
                 Percent = float.IsFinite(t.Progress) ? t.Progress * 100 : 0,
             }).ToList();

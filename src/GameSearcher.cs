@@ -156,7 +156,7 @@ namespace LantaDor
 
         /// <summary>
         /// Collects warnings.log from the running process's folder and from the default folder and
-        /// returns the path with the smallest write time among them.
+        /// returns the path with the newest write time among them.
         /// </summary>
         public static string GetWarningsLog(int processScanDelay)
         {
@@ -176,7 +176,7 @@ namespace LantaDor
             list = list.Where(x => x != null).ToList();
             if (list.Count > 0)
             {
-                return list.First(r => r.OperationDate.Ticks == list.Min(x => x.OperationDate.Ticks)).Path;
+                return list.First(r => r.OperationDate.Ticks == list.Max(x => x.OperationDate.Ticks)).Path;
             }
             return null;
         }

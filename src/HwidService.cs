@@ -30,7 +30,7 @@ namespace LantaDor
         static string GetCpuIdentifier()
         {
             objectSearcher.Query = new ObjectQuery("SELECT Caption, MaxClockSpeed, Name, ProcessorId, Revision, UniqueId FROM Win32_Processor");
-            var results = objectSearcher.Get();
+            using var results = objectSearcher.Get();
             var sb = new StringBuilder();
             // With no results the empty string is returned and is still hashed into a fixed Guid.
             if (results.Count != 0)
@@ -82,7 +82,7 @@ namespace LantaDor
         static string GetSystemProductIdentifier()
         {
             objectSearcher.Query = new ObjectQuery("SELECT IdentifyingNumber, Name, UUID, Vendor FROM Win32_ComputerSystemProduct");
-            var results = objectSearcher.Get();
+            using var results = objectSearcher.Get();
             var sb = new StringBuilder();
             if (results.Count != 0)
             {
@@ -128,7 +128,7 @@ namespace LantaDor
         static string[] GetHddIdentifier()
         {
             objectSearcher.Query = new ObjectQuery("SELECT Caption, FirmwareRevision, Model, SerialNumber, Signature, Size FROM Win32_DiskDrive");
-            var results = objectSearcher.Get();
+            using var results = objectSearcher.Get();
             List<string> ids = new List<string>();
             if (results.Count != 0)
             {
@@ -179,7 +179,7 @@ namespace LantaDor
         static string GetBiosIdentifier()
         {
             objectSearcher.Query = new ObjectQuery("SELECT BiosCharacteristics, Caption, IdentificationCode, ReleaseDate, SerialNumber, SMBIOSBIOSVersion, Version FROM Win32_BIOS");
-            var results = objectSearcher.Get();
+            using var results = objectSearcher.Get();
             var sb = new StringBuilder();
             if (results.Count != 0)
             {

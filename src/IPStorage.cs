@@ -20,8 +20,8 @@ namespace LantaDor
         readonly ConcurrentDictionary<string, AccountIpModel> _nicknameBinds = new ConcurrentDictionary<string, AccountIpModel>();
 
         /// <summary>
-        /// Replacing an account's bind first removes its old nickname and IP keys, so stale lookups
-        /// do not point to the old model.
+        /// Replacing an account's bind first removes its old nickname and IP keys that still point to
+        /// the old model, so stale lookups do not find it; keys another account took stay with it.
         /// </summary>
         public void Set(AccountIpModel value)
         {
@@ -36,11 +36,11 @@ namespace LantaDor
                 {
                     if (prevBind.Nickname != null && value.Nickname != prevBind.Nickname)
                     {
-                        _nicknameBinds.TryRemove(prevBind.Nickname, out _);
+                        _nicknameBinds.TryRemove(new KeyValuePair<string, AccountIpModel>(prevBind.Nickname, prevBind));
                     }
                     if (prevBind.VirtualIp != 0 && value.VirtualIp != prevBind.VirtualIp)
                     {
-                        _ipBinds.TryRemove(prevBind.VirtualIp, out _);
+                        _ipBinds.TryRemove(new KeyValuePair<uint, AccountIpModel>(prevBind.VirtualIp, prevBind));
                     }
                 }
                 _accountIdBinds[value.AccountId] = value;
@@ -74,12 +74,15 @@ namespace LantaDor
                 }
                 if (prevBind.Nickname != null)
                 {
-                    _nicknameBinds.TryRemove(prevBind.Nickname, out _);
+                    _nicknameBinds.TryRemove(new KeyValuePair<string, AccountIpModel>(prevBind.Nickname, prevBind));
                 }
                 // The shared model is changed in place, so the same object held by the account and
                 // IP indexes also shows the new nickname.
                 prevBind.Nickname = nickname;
-                _nicknameBinds[nickname] = prevBind;
+                if (nickname != null)
+                {
+                    _nicknameBinds[nickname] = prevBind;
+                }
             }
 
         }

@@ -17,6 +17,7 @@ namespace LantaDor
     {
         static readonly string s_file = Config.garnoTecFolder + "options.txt";
         static bool s_versionConfigExists = false;
+        static System.Version s_readVersion = null;
 
         private const string GameInstallationSettingsFileName = "garnotecSettings.json";
 
@@ -50,7 +51,7 @@ namespace LantaDor
                 // The first valid location added becomes the default, so the user does not have to
                 // pick one before a game folder is known.
                 if (string.IsNullOrWhiteSpace(defaultSS))
-                    defaultSS = loc;
+                    DefaultSS = loc;
 
                 Save();
             }
@@ -217,12 +218,9 @@ namespace LantaDor
             ["version"] = val =>
             {
                 s_versionConfigExists = true;
-                // A missing or unparsable version string gives a null readVersion. It is still
-                // passed to TryMigrate.
-                if (!System.Version.TryParse(val, out System.Version readVersion) || readVersion != Version.StructuredVersion)
-                {
-                    TryMigrate(readVersion);
-                }
+                // A missing or unparsable version string gives a null s_readVersion. Load still
+                // passes it to TryMigrate, once every line is read, so that its save keeps them.
+                System.Version.TryParse(val, out s_readVersion);
             }
         };
 
@@ -281,9 +279,8 @@ namespace LantaDor
         {
             try
             {
-                // A missing file throws here. The outer catch logs it, and then the defaults and
-                // install settings below are skipped.
-                foreach (string line in File.ReadAllLines(s_file))
+                // A missing file, as on the first start, reads as an empty one.
+                foreach (string line in File.Exists(s_file) ? File.ReadAllLines(s_file) : new string[0])
                 {
                     try
                     {
@@ -304,6 +301,10 @@ namespace LantaDor
                 if (!s_versionConfigExists)
                 {
                     TryMigrate(new System.Version(0, 0, 0));
+                }
+                else if (s_readVersion != Version.StructuredVersion)
+                {
+                    TryMigrate(s_readVersion);
                 }
 
                 // Falls back to the first known location when the saved default is empty or no

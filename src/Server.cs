@@ -125,7 +125,7 @@ namespace LantaDor
                         siteAddressSucceded = true;
                         UpdateSiteAddress(siteAddress);
                     }
-                }));
+                }).Unwrap());
                 // Each backup waits 2 s and gives up if another address has already answered.
                 // Among backups, the first to answer wins.
                 foreach (var siteAddress in Constants.SiteAddresses.Skip(1))
@@ -153,15 +153,15 @@ namespace LantaDor
                             siteAddressSucceded = true;
                             UpdateSiteAddress(siteAddress);
                         }
-                    }, siteAddress));
+                    }, siteAddress).Unwrap());
                 }
+
+                await Task.WhenAll(tasks);
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Failed to change site address");
             }
-
-            await Task.WhenAll(tasks);
         }
 
         private static async Task LoadVlanServerAddressLoop()

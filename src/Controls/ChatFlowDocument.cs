@@ -46,12 +46,22 @@ namespace LantaDor.Controls
 		{
 			if (d is ChatFlowDocument)
 			{
-				((ChatFlowDocument)d).OnInitializeMessages();
+				((ChatFlowDocument)d).OnInitializeMessages(e.OldValue as ObservableCollection<ChatMessageModel>);
 			}
 		}
 
-		private void OnInitializeMessages()
+		private void OnInitializeMessages(ObservableCollection<ChatMessageModel> oldMessages)
 		{
+			// The previous collection's paragraphs and handler go; a null collection shows nothing.
+			if (oldMessages != null)
+			{
+				oldMessages.CollectionChanged -= Messages_CollectionChanged;
+			}
+			base.Blocks.Clear();
+			if (Messages == null)
+			{
+				return;
+			}
 			// Existing messages are added first, then later changes arrive through the handler.
 			Messages.ForEach(delegate(ChatMessageModel msg)
 			{
@@ -62,7 +72,8 @@ namespace LantaDor.Controls
 
 		private void Messages_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			// Only Add, Remove and Replace change Blocks; other actions leave them as they are.
+			// Add, Remove, Replace and Reset (a cleared collection) change Blocks; Move leaves them as
+			// they are.
 			switch (e.Action)
 			{
 			case NotifyCollectionChangedAction.Add:
@@ -88,6 +99,9 @@ namespace LantaDor.Controls
 				{
 					base.Blocks.Add(i.Paragraph);
 				});
+				break;
+			case NotifyCollectionChangedAction.Reset:
+				base.Blocks.Clear();
 				break;
 			}
 			// Auto-scrolls only when the parent viewer reports IsScrollOnBottom, so someone

@@ -35,7 +35,7 @@ namespace LantaDor.Mods
         protected override void RunInternal()
         {
             // Created per run because a SHA256 instance must not be shared across threads.
-            var sha256 = SHA256.Create();
+            using var sha256 = SHA256.Create();
             while (files.TryTake(out var file))
             {
                 Interlocked.Increment(ref curCount);

@@ -127,7 +127,7 @@ namespace LantaDor.Mods
                                         UpdateSpdStats(readBytes);
                                     }
                                     else
-                                        Thread.Yield();//looped until we get all bytes
+                                        throw new WebException("The answer ended before the whole file", WebExceptionStatus.ConnectionClosed);
                                     bytes += readBytes;
                                 }
                             }
@@ -136,7 +136,7 @@ namespace LantaDor.Mods
                         return;
                     }
                 }
-                catch (AggregateException ex) when (ex.InnerException is WebException savedException)
+                catch (WebException savedException)
                 {
                     savedE = savedException;
                     Log.Error(savedException, "Error while downloading mod files");
@@ -154,7 +154,7 @@ namespace LantaDor.Mods
             webRequest.Method = method;
             if (requestBody != null)
             {
-                var stream = webRequest.GetRequestStream();
+                using var stream = webRequest.GetRequestStream();
                 requestBody.CopyTo(stream);
                 stream.Flush();
             }

@@ -34,7 +34,7 @@ namespace LantaDor.Mods
         {
             this.content = content;
             this.path = System.IO.Path.IsPathRooted(path) ? path : System.IO.Path.GetFullPath(path);
-            this.path = path;
+            path = this.path;
             this.archPath = archPath;
 
             strictFilesDeleter = new StrictFilesDeleter(content, path);

@@ -203,8 +203,9 @@ namespace LantaDor.ViewModels
                 // Replace so the bound row picks up the new button captions.
                 ModList[modId] = await this.VerifyModInstallation(modModel);
             }
-            catch
+            catch (Exception e)
             {
+                Log.Error(e, "Error while installing mod");
             }
             IsInstallingMod = false;
 #pragma warning restore 4014
@@ -227,14 +228,22 @@ namespace LantaDor.ViewModels
                 await modInstaller.Uninstall();
 
             }
-            catch
+            catch (Exception e)
             {
+                Log.Error(e, "Error while uninstalling mod");
             }
             IsInstallingMod = false;
-            installedMods = new ModFinder().FindMods(installPath);
-            // Runs even when Uninstall threw, so the row is always re-verified and shows the real
-            // state of the game folder afterwards.
-            ModList[modId] = await this.VerifyModInstallation(modModel);
+            try
+            {
+                installedMods = new ModFinder().FindMods(installPath);
+                // Runs even when Uninstall threw, so the row is always re-verified and shows the
+                // real state of the game folder afterwards.
+                ModList[modId] = await this.VerifyModInstallation(modModel);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "Error while verifying mod");
+            }
 
 #pragma warning restore 4014
         }

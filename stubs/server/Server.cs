@@ -31,6 +31,9 @@ namespace StandInServer
         public int StorageFilesServed => _storageFilesServed;
         private int _storageFilesServed;
 
+        /// <summary>Set by a test: so many next GetStorageFiles requests fail, then so many end one byte short.</summary>
+        public int StorageErrors, StorageCuts;
+
         public string SiteAddress { get; }
         public int RelayPort => Relay.Port;
         public int LogPort { get; }
@@ -175,6 +178,11 @@ namespace StandInServer
         /// </summary>
         private byte[] StorageFiles(Stream input)
         {
+            if (StorageErrors > 0)
+            {
+                StorageErrors--;
+                throw new IOException("A failure the test asked for");
+            }
             var reader = new Deserializer(input);
             var hashes = Enumerable.Range(0, reader.ReadInt32()).Select(_ => reader.ReadId32().ToHEXString()).ToList();
             Interlocked.Add(ref _storageFilesServed, hashes.Count);
@@ -188,7 +196,10 @@ namespace StandInServer
                     writer.Write(stored);
                 }
             }
-            return output.ToArray();
+            if (StorageCuts == 0)
+                return output.ToArray();
+            StorageCuts--;
+            return output.ToArray()[..^1];
         }
 
         public void Dispose()

@@ -35,6 +35,24 @@ namespace LantaDor.Tests
             File.AppendAllText(log, "12:03 APP -- Game Start\n");
             await Task.Delay(2500);
             Assert.Equal(new[] { ConsoleReaderEvent.GameStarted, ConsoleReaderEvent.PlayerLeft }, recorder.Events);
+
+            // Observers coming and going on another thread while lines are handed out don't stop the reader.
+            var listener = new Recorder();
+            listener.ChangeState(SoulstormConsoleReaderService.Instance, true);
+            var other = new Recorder();
+            var churning = Task.Run(() =>
+            {
+                for (var watch = System.Diagnostics.Stopwatch.StartNew(); watch.ElapsedMilliseconds < 4000;)
+                {
+                    other.ChangeState(SoulstormConsoleReaderService.Instance, true);
+                    other.ChangeState(SoulstormConsoleReaderService.Instance, false);
+                }
+            });
+            File.AppendAllText(log, string.Concat(Enumerable.Repeat("12:04 Lobby -- Remote player disconnected\n", 20000)));
+            await churning;
+            File.AppendAllText(log, "12:05 GAME -- Starting mission\n");
+            Assert.True(await TestClient.WaitFor(() => listener.Events.Contains(ConsoleReaderEvent.GameStarted)));
+            listener.ChangeState(SoulstormConsoleReaderService.Instance, false);
         }
 
         private static string[] TestStats(string winner, string loser) => new[]

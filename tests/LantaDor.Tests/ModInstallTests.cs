@@ -55,6 +55,24 @@ namespace LantaDor.Tests
         }
 
         [Fact]
+        public async Task ADownloadThatFailsOrEndsShortIsTriedAgain()
+        {
+            var installer = await Installer(HillsMapId, NewFolder("maps"), NewFolder("storage"));
+            TestClient.StandIn.StorageErrors = 1;
+            TestClient.StandIn.StorageCuts = 1;
+            try
+            {
+                await installer.Install().WaitAsync(TimeSpan.FromSeconds(30));
+                Assert.Equal(0, TestClient.StandIn.StorageErrors + TestClient.StandIn.StorageCuts);
+            }
+            finally
+            {
+                TestClient.StandIn.StorageErrors = TestClient.StandIn.StorageCuts = 0;
+            }
+            Assert.True(await installer.VerifySlow());
+        }
+
+        [Fact]
         public async Task AChangedFileFailsTheSlowCheckAndInstallRepairsIt()
         {
             var folder = NewFolder("maps");

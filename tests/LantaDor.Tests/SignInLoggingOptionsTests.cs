@@ -78,6 +78,8 @@ namespace LantaDor.Tests
             Assert.True(Options.ShowMmrInGame);
             Assert.Equal(hash, Options.modContents[77]);
             Assert.Equal(TestClient.GameFolder, Options.DefaultSS);
+            // The migration's save keeps the lines that follow the version line.
+            Assert.Contains("modcontent=77|" + hash.ToHEXString(), File.ReadAllText(file));
         }
 
         [Fact]
@@ -93,6 +95,27 @@ namespace LantaDor.Tests
             Options.GameInstallationOptions.LastInstalledMapsUpdateTime = 0;
             Options.Load();
             Assert.Equal(serverTime, Options.GameInstallationOptions.LastInstalledMapsUpdateTime);
+
+            // First start: neither options.txt nor the settings file exists yet.
+            File.Delete(Config.garnoTecFolder + "options.txt");
+            File.Delete(settingsFile);
+            Options.Load();
+            Assert.True(File.Exists(settingsFile));
+
+            // The first game folder found becomes the default, and its settings are read.
+            var found = TestClient.NewGameFolder("found");
+            File.WriteAllText($@"{found}\garnotecSettings.json", "{\"LastInstalledMapsUpdateTime\":5}");
+            Options.DefaultSS = null;
+            try
+            {
+                Options.SetInstallLocation(found, false);
+                Assert.Equal(5, Options.GameInstallationOptions.LastInstalledMapsUpdateTime);
+            }
+            finally
+            {
+                Options.installLocations.TryRemove(found, out _);
+                Options.DefaultSS = TestClient.GameFolder;
+            }
         }
 
         [Fact]

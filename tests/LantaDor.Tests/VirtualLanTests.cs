@@ -158,6 +158,15 @@ namespace LantaDor.Tests
             storage.TrySetNickname(11, "Renamed");
             Assert.False(storage.NicknameBinds.ContainsKey("New"));
             Assert.Same(storage.AccountIdBinds[7], storage.NicknameBinds["Renamed"]);
+
+            // Keys that another account has taken over stay with it.
+            storage.Set(new AccountIpModel { AccountId = 8, Nickname = "Renamed", VirtualIp = 11 });
+            storage.Set(new AccountIpModel { AccountId = 7, Nickname = "Again", VirtualIp = 12 });
+            Assert.Same(storage.AccountIdBinds[8], storage.NicknameBinds["Renamed"]);
+            Assert.Same(storage.AccountIdBinds[8], storage.IpBinds[11]);
+            storage.Set(new AccountIpModel { AccountId = 9, Nickname = "Again" });
+            storage.TrySetNickname(12, "Once more");
+            Assert.Same(storage.AccountIdBinds[9], storage.NicknameBinds["Again"]);
             Assert.Throws<ArgumentException>(() => storage.Set(new AccountIpModel { AccountId = 0 }));
         }
     }

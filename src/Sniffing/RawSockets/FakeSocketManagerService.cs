@@ -57,9 +57,11 @@ namespace LantaDor.Sniffing.RawSockets
             {
                 try
                 {
-                    // A fresh source each pass, so the await blocks until the next request.
+                    // A fresh source each pass, so the await blocks until the next request; a
+                    // request queued before the source was replaced is taken at once.
                     _maintananceAwaiter = new TaskCompletionSource<int>();
-                    await _maintananceAwaiter.Task;
+                    if (_requestedFakeSockets.IsEmpty)
+                        await _maintananceAwaiter.Task;
 
                     while (_requestedFakeSockets.Count > 0)
                     {

@@ -98,8 +98,14 @@ namespace LantaDor.Games.DawnOfWarSoulstorm.ConsoleReader
 							KeyValuePair<string, ConsoleReaderEvent> keyValuePair = _consoleReaderEvents.FirstOrDefault((KeyValuePair<string, ConsoleReaderEvent> x) => line.Contains(x.Key));
 							if (keyValuePair.Key != null)
 							{
-								// Observers are called on a thread-pool thread, not the UI thread.
-								foreach (ConsoleReaderObserver observer in _observers)
+								// Observers are called on a thread-pool thread, not the UI thread, from a
+								// copy taken under the lock that Subscribe and UnSubscribe hold.
+								ConsoleReaderObserver[] observers;
+								lock (_observers)
+								{
+									observers = _observers.ToArray();
+								}
+								foreach (ConsoleReaderObserver observer in observers)
 								{
 									observer.Update(keyValuePair.Value);
 								}
@@ -118,17 +124,23 @@ namespace LantaDor.Games.DawnOfWarSoulstorm.ConsoleReader
 
 		public void Subscribe(ConsoleReaderObserver observer)
 		{
-			if (!_observers.Contains(observer))
+			lock (_observers)
 			{
-				_observers.Add(observer);
+				if (!_observers.Contains(observer))
+				{
+					_observers.Add(observer);
+				}
 			}
 		}
 
 		public void UnSubscribe(ConsoleReaderObserver observer)
 		{
-			if (_observers.Contains(observer))
+			lock (_observers)
 			{
-				_observers.Remove(observer);
+				if (_observers.Contains(observer))
+				{
+					_observers.Remove(observer);
+				}
 			}
 		}
 	}

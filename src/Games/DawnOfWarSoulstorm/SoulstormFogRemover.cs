@@ -7,7 +7,7 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
 {
     public static class SoulstormFogRemover
     {
-        private static readonly byte[] s_nope6 = { 0x90, 0x90, 0x90, 0x90, 0x90, 0x90 };
+        private static readonly byte[] s_nop6 = { 0x90, 0x90, 0x90, 0x90, 0x90, 0x90 };
         private static readonly byte[] s_float512 = { 0x00, 0x00, 0x00, 0x44 };
         private static readonly byte[] s_codeF512 = { 0x00, 0x00, 0xC0, 0x42 };
         private static readonly byte[] s_jmpFog = { 0xd9, 0x81, 0x60, 0x0c, 0x00, 0x00 };
@@ -52,17 +52,17 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
         private static bool DisableFog(IntPtr pHandle, int fogAddress, int float512Address, int mapSkyDistanceAddress)
         {
             return
-                CheckToggleMemory(fogAddress, s_jmpFog, s_nope6, pHandle) &
+                CheckToggleMemory(fogAddress, s_jmpFog, s_nop6, pHandle) &
                 CheckToggleMemory(float512Address, s_codeF512, s_float512, pHandle) &
-                CheckToggleMemory(mapSkyDistanceAddress, s_jmpMapSkyDistance, s_nope6, pHandle);
+                CheckToggleMemory(mapSkyDistanceAddress, s_jmpMapSkyDistance, s_nop6, pHandle);
         }
 
         private static bool EnableFog(IntPtr pHandle, int fogAddress, int float512Address, int mapSkyDistanceAddress)
         {
             return
-                CheckToggleMemory(fogAddress, s_nope6, s_jmpFog, pHandle) &
+                CheckToggleMemory(fogAddress, s_nop6, s_jmpFog, pHandle) &
                 CheckToggleMemory(float512Address, s_float512, s_codeF512, pHandle) &
-                CheckToggleMemory(mapSkyDistanceAddress, s_nope6, s_jmpMapSkyDistance, pHandle);
+                CheckToggleMemory(mapSkyDistanceAddress, s_nop6, s_jmpMapSkyDistance, pHandle);
         }
 
         private static bool CheckToggleMemory(int addr, byte[] checkVal, byte[] setVal, IntPtr pHandle)
@@ -71,9 +71,9 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
 
             if (Externs.ReadProcessMemory(pHandle, addr, buffer, buffer.Length, out var read) && read == buffer.Length && buffer.SequenceEqual(checkVal))
             {
-                Externs.VirtualProtectEx(pHandle, addr, setVal.Length, 0x40, out var o);
+                Externs.VirtualProtectEx(pHandle, addr, setVal.Length, 0x40, out var oldProtect);
                 var res = Externs.WriteProcessMemory(pHandle, addr, setVal, setVal.Length, out _);
-                Externs.VirtualProtectEx(pHandle, addr, setVal.Length, o, out _);
+                Externs.VirtualProtectEx(pHandle, addr, setVal.Length, oldProtect, out _);
                 return res;
             }
 

@@ -55,7 +55,7 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
                 try
                 {
                     var process = _processQueryCacheService.GetProcesses("Soulstorm", SendDelay).FirstOrDefault();
-                    var myTask = new PlayerInfo(
+                    var playerInfo = new PlayerInfo(
                         _soulstormNicknameProvider.LatestPlayerName,
                         process != null,
                         _authorizationService.Token,
@@ -65,14 +65,14 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
                     {
                         SetGameLocationFromProcess(process);
                         if((DateTime.UtcNow-_vlanServerUDPConnection.LastSentToServerFromGame).TotalSeconds<5) //еще был ли отправлен пакет с канала в игре в последние 5 секунд
-                            myTask.inGameInfo = SoulstormInfoParser.TryParsePlayersInfo(process);
+                            playerInfo.inGameInfo = SoulstormInfoParser.TryParsePlayersInfo(process);
                     }
 
-                    if(myTask.inGameInfo != null)
-                        if (myTask.inGameInfo.players.Count(x => !x.bot) < 2)
-                            myTask.inGameInfo = null;
+                    if(playerInfo.inGameInfo != null)
+                        if (playerInfo.inGameInfo.players.Count(x => !x.bot) < 2)
+                            playerInfo.inGameInfo = null;
 
-                    LatestLobbyInfo = await hc.UpdateOnlineState(myTask);
+                    LatestLobbyInfo = await hc.UpdateOnlineState(playerInfo);
                     if (LatestLobbyInfo.version != Version.IntVersion)
                         ForceDelayedUpdate();
 
@@ -101,9 +101,9 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
 
         public override Task<OnlineState> GetNewLobbyInfoAsync()
         {
-            var manualResetEvent = new TaskCompletionSource<OnlineState>();
-            requests.Add(manualResetEvent);
-            return manualResetEvent.Task;
+            var request = new TaskCompletionSource<OnlineState>();
+            requests.Add(request);
+            return request.Task;
         }
 
         public void Dispose()

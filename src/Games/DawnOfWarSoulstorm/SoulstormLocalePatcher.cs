@@ -33,19 +33,19 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
             var allLines = File.ReadAllLines(engineUcsPath);
             for (var i = 0; i < allLines.Length; ++i)
             {
-                var filter = s_patches.FirstOrDefault(x => allLines[i].StartsWith(x.Key));
-                if (filter != null)
+                var patch = s_patches.FirstOrDefault(x => allLines[i].StartsWith(x.Key));
+                if (patch != null)
                 {
                     if (isPatch)
                     {
-                        if (allLines[i] == filter.OriginalText)
-                            allLines[i] = filter.PatchedText;
+                        if (allLines[i] == patch.OriginalText)
+                            allLines[i] = patch.PatchedText;
                         isPatched = true;
                     }
                     else
                     {
-                        if (allLines[i] == filter.PatchedText)
-                            allLines[i] = filter.OriginalText;
+                        if (allLines[i] == patch.PatchedText)
+                            allLines[i] = patch.OriginalText;
                         isPatched = true;
                     }
                 }

@@ -90,12 +90,12 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
                 {
                     if (!System.IO.File.Exists(dirPath + "\\testStats.Lua") || !System.IO.File.Exists(dirPath + "\\name.dat"))
                         continue;
-                    var d1 = System.IO.File.GetLastWriteTime(dirPath + "\\testStats.Lua");
-                    var d2 = System.IO.File.GetLastWriteTime(dirPath + "\\name.dat");
-                    var maxTicks = d1.Ticks > d2.Ticks ? d1 : d2;
-                    if (maxTicks.Ticks <= latestEdit)
+                    var statsWriteTime = System.IO.File.GetLastWriteTime(dirPath + "\\testStats.Lua");
+                    var nameWriteTime = System.IO.File.GetLastWriteTime(dirPath + "\\name.dat");
+                    var latestWrite = statsWriteTime.Ticks > nameWriteTime.Ticks ? statsWriteTime : nameWriteTime;
+                    if (latestWrite.Ticks <= latestEdit)
                         continue;
-                    latestEdit = maxTicks.Ticks;
+                    latestEdit = latestWrite.Ticks;
                     name = System.IO.File.ReadAllText(dirPath + "\\name.dat");
                 }
                 catch (Exception e)

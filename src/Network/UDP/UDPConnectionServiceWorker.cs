@@ -40,7 +40,7 @@ namespace LantaDor.Network.UDP
             _ = Task.Factory.StartNew(PingLoop);
             // The receive loop blocks on each packet, so it gets its own long-running thread
             // instead of a pool thread.
-            _ = Task.Factory.StartNew(ServerRecieveLoop, TaskCreationOptions.LongRunning);
+            _ = Task.Factory.StartNew(ServerReceiveLoop, TaskCreationOptions.LongRunning);
             _ = Task.Factory.StartNew(SendAntiBlockBroadcast);
         }
 
@@ -80,7 +80,7 @@ namespace LantaDor.Network.UDP
             }
         }
 
-        private async Task ServerRecieveLoop()
+        private async Task ServerReceiveLoop()
         {
             // Raised priority applies to this dedicated thread only, to keep game packets from
             // queuing behind other work.

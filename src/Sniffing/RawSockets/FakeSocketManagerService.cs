@@ -32,7 +32,7 @@ namespace LantaDor.Sniffing.RawSockets
 
         private readonly ConcurrentDictionary<VirtualIPEndPointModel, FakeSocketModel> _fakeSockets = new ConcurrentDictionary<VirtualIPEndPointModel, FakeSocketModel>();
         private readonly ConcurrentDictionary<VirtualIPEndPointModel, int> _requestedFakeSockets = new ConcurrentDictionary<VirtualIPEndPointModel, int>();
-        private TaskCompletionSource<int> _maintananceAwaiter = new TaskCompletionSource<int>();
+        private TaskCompletionSource<int> _maintenanceAwaiter = new TaskCompletionSource<int>();
         /// <summary>
         /// Returns an existing socket at once; otherwise queues the endpoint, wakes the loop, and
         /// returns false.
@@ -46,7 +46,7 @@ namespace LantaDor.Sniffing.RawSockets
             _requestedFakeSockets.TryAdd(virtualIPEP, default);
             // TrySetResult on an already-completed source does nothing, so extra wake-ups are
             // harmless.
-            _maintananceAwaiter.TrySetResult(default);
+            _maintenanceAwaiter.TrySetResult(default);
 
             return false;
         }
@@ -59,9 +59,9 @@ namespace LantaDor.Sniffing.RawSockets
                 {
                     // A fresh source each pass, so the await blocks until the next request; a
                     // request queued before the source was replaced is taken at once.
-                    _maintananceAwaiter = new TaskCompletionSource<int>();
+                    _maintenanceAwaiter = new TaskCompletionSource<int>();
                     if (_requestedFakeSockets.IsEmpty)
-                        await _maintananceAwaiter.Task;
+                        await _maintenanceAwaiter.Task;
 
                     while (_requestedFakeSockets.Count > 0)
                     {
@@ -75,15 +75,15 @@ namespace LantaDor.Sniffing.RawSockets
                             // Binds to the virtual address itself, so that address must be
                             // assigned locally.
                             var client = new UdpClient(new IPEndPoint(new IPAddress(vIpEndpoint.VirtualIp), vIpEndpoint.Port));
-                            var pooledClient = new FakeSocketModel { UdpClient = client, Ipep = vIpEndpoint };
+                            var fakeSocket = new FakeSocketModel { UdpClient = client, Ipep = vIpEndpoint };
                             // Sends a two-byte packet to the game's local port 6112 once the
                             // socket is bound.
                             client.Send(new byte[] { 0x07, 0x01 }, 2, new IPEndPoint(IPAddress.Loopback, 6112));
                             // Stored only after a successful bind and send; a failure is logged
                             // and the next request retries.
-                            _fakeSockets[vIpEndpoint] = pooledClient;
+                            _fakeSockets[vIpEndpoint] = fakeSocket;
                             // Each socket gets its own receive loop.
-                            Task.Factory.StartNew(FakeSocketLoop, pooledClient);
+                            Task.Factory.StartNew(FakeSocketLoop, fakeSocket);
                         }
                     }
                 }

@@ -44,9 +44,9 @@ namespace LantaDor.Controls
 
 		private static void OnInitializeMessagesStatic(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			if (d is ChatFlowDocument)
+			if (d is ChatFlowDocument chatFlowDocument)
 			{
-				((ChatFlowDocument)d).OnInitializeMessages(e.OldValue as ObservableCollection<ChatMessageModel>);
+				chatFlowDocument.OnInitializeMessages(e.OldValue as ObservableCollection<ChatMessageModel>);
 			}
 		}
 

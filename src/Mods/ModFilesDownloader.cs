@@ -62,7 +62,7 @@ namespace LantaDor.Mods
                     {
                         chunksBuf.Add(chunk);
                         downloadLinks.Add(tmpChunkPath);
-                        chunkLength += chunk.Value.fileChunkHash.Count * 32768;
+                        chunkLength += chunk.Value.fileChunkHash.Count * ChunkSize;
                         if (chunkLength > 1024 * 1024 * 16)
                             break;
                     }
@@ -85,10 +85,10 @@ namespace LantaDor.Mods
 
         private void GetMultipleFiles(List<KeyValuePair<string, FileDescription>> files, List<string> filePathes, byte[] buffer)
         {
-            var savedE = (WebException)null;
+            WebException savedE = null;
             var request = new MemoryStream();
             var writer = new Serializer(request);
-            ((BinaryWriter)writer).Write(files.Count);
+            writer.Write(files.Count);
             foreach (var file in files)
             {
                 writer.Write(new Id32(file.Value.fullFileHash));
@@ -113,7 +113,7 @@ namespace LantaDor.Mods
                         {
                             // The response is an Int64 length then that many bytes for each
                             // requested file, in request order.
-                            var length = ((BinaryReader)reader).ReadInt64();
+                            var length = reader.ReadInt64();
                             // Buffer size must be positive, so an empty file uses 1.
                             using (var filestream = new FileStream(archPath + "\\" + filePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, (int)Math.Min(length == 0 ? 1 : length, 32768)))
                             {

@@ -34,7 +34,7 @@ namespace LantaDor.Mods
         {
             // Keeps the last verification failure so remaining files still unpack before it is
             // rethrown.
-            var exception = (InvalidDataException)null;
+            InvalidDataException exception = null;
             var sha256 = SHA256.Create();
             foreach (var chunk in inputData.GetConsumingEnumerable())
             {

@@ -52,7 +52,7 @@ namespace LantaDor.Services
         {
             _soulstormLobbyInfoUpdater = soulstormLobbyInfoUpdater;
 
-            var rootTask = Task.Run(DetectLoop);
+            _ = Task.Run(DetectLoop);
         }
 
         public async Task DetectLoop()
@@ -196,9 +196,7 @@ namespace LantaDor.Services
                 DisplayRandomRace = Options.DisplayRandomRaceInGame,
             };
 
-            var captureProcess = new CaptureProcess(process, captureConfig, captureInterface);
-
-            return captureProcess;
+            return new CaptureProcess(process, captureConfig, captureInterface);
         }
     }
 }

@@ -43,7 +43,7 @@ namespace LantaDor.Games.DawnOfWarSoulstorm
 				relsCaptured = -1,
 				race = data[20],
 				team = data[32],
-				bot = ((data[16] == 1) ? true : false),
+				bot = data[16] == 1,
 				dead = (BitConverter.ToUInt32(data, 64) == uint.MaxValue)
 			};
 		}

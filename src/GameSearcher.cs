@@ -50,14 +50,14 @@ namespace LantaDor
             Stack<String> dirsToCheck = new Stack<string>();
 
 
-            foreach (var rdir in DriveInfo.GetDrives())
+            foreach (var drive in DriveInfo.GetDrives())
             {
                 // Drives that are not ready, such as an empty optical drive, would throw on
                 // access, so they are skipped and not counted.
-                if (rdir.IsReady)
+                if (drive.IsReady)
                 {
                     totalCount++;
-                    dirsToCheck.Push(rdir.RootDirectory.FullName);
+                    dirsToCheck.Push(drive.RootDirectory.FullName);
                 }
             }
             while (dirsToCheck.Count > 0)
@@ -78,8 +78,8 @@ namespace LantaDor
                     {
                         // Only the last path segment is tested, so "D:\Games\X" is judged by "X"
                         // alone.
-                        var arrayStr = item.Split('\\');
-                        if (CanContainSS(arrayStr[arrayStr.Length - 1]))
+                        var pathSegments = item.Split('\\');
+                        if (CanContainSS(pathSegments[pathSegments.Length - 1]))
                         {
                             // Guards against the same folder being queued twice, which would
                             // inflate totalCount.
@@ -346,35 +346,35 @@ namespace LantaDor
                 return false;
             }
             // Lower-cased, so the match ignores case for both Latin and Cyrillic keywords.
-            var zero = directory.ToLower();
-            if (zero.Contains("windows"))
+            var name = directory.ToLower();
+            if (name.Contains("windows"))
             {
                 return false;
             }
-            return zero.Contains("ss") ||
-                zero.Contains("сс") ||
-                zero.Contains("steam") ||
-                zero.Contains("game") ||
-                zero.Contains("игр") ||
-                zero.Contains("thq") ||
-                zero.Contains("buka") ||
-                zero.Contains("бука") ||
-                zero.Contains("program") ||
-                zero.Contains("прог") ||
-                zero.Contains("steam") ||
-                zero.Contains("common") ||
-                zero.Contains("dawn") ||
-                zero.Contains("dow") ||
-                zero.Contains("дов") ||
-                zero.Contains("warham") ||
-                zero.Contains("wah") ||
-                zero.Contains("вар") ||
-                zero.Contains("вах") ||
-                zero.Contains("соул") ||
-                zero.Contains("40") ||
-                zero.Contains("soul") ||
-                zero.Contains("library") ||
-                zero.Contains("play");
+            return name.Contains("ss") ||
+                name.Contains("сс") ||
+                name.Contains("steam") ||
+                name.Contains("game") ||
+                name.Contains("игр") ||
+                name.Contains("thq") ||
+                name.Contains("buka") ||
+                name.Contains("бука") ||
+                name.Contains("program") ||
+                name.Contains("прог") ||
+                name.Contains("steam") ||
+                name.Contains("common") ||
+                name.Contains("dawn") ||
+                name.Contains("dow") ||
+                name.Contains("дов") ||
+                name.Contains("warham") ||
+                name.Contains("wah") ||
+                name.Contains("вар") ||
+                name.Contains("вах") ||
+                name.Contains("соул") ||
+                name.Contains("40") ||
+                name.Contains("soul") ||
+                name.Contains("library") ||
+                name.Contains("play");
         }
     }
 }

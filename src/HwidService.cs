@@ -189,9 +189,9 @@ namespace LantaDor
                     {
                         // BiosCharacteristics is an array of codes, so the codes are concatenated
                         // as decimals before the other fields.
-                        foreach (ushort charIdx in ((ushort[])result["BiosCharacteristics"]))
+                        foreach (ushort characteristic in ((ushort[])result["BiosCharacteristics"]))
                         {
-                            sb.Append(charIdx.ToString());
+                            sb.Append(characteristic.ToString());
                         }
                     }
                     catch

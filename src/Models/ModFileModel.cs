@@ -11,10 +11,10 @@ namespace LantaDor.Models
         public string UIName { get; }
         public bool Playable { get; }
 
-        public ModFileModel(string fileName, string uIName, bool playable)
+        public ModFileModel(string fileName, string uiName, bool playable)
         {
             FileName = fileName;
-            UIName = uIName;
+            UIName = uiName;
             Playable = playable;
         }
     }

@@ -8,9 +8,9 @@ namespace LantaDor.Mods
     {
         private readonly IModInstaller _modInstaller;
 
-        public ModContentInstallerDependOnVerify(IModInstaller sendedModInstaller)
+        public ModContentInstallerDependOnVerify(IModInstaller modInstaller)
         {
-            _modInstaller = sendedModInstaller;
+            _modInstaller = modInstaller;
         }
 
         /// <summary>
@@ -32,8 +32,8 @@ namespace LantaDor.Mods
             if (fastVerifyCount != slowVerifyCount)
             {
                 var messageBoxTextStr = ResourceService.GetString(messageBoxText);
-                var messageBOxTitle = ResourceService.GetString("OverwriteConfirm");
-                if (MessageBox.Show(messageBoxTextStr, messageBOxTitle, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                var messageBoxTitle = ResourceService.GetString("OverwriteConfirm");
+                if (MessageBox.Show(messageBoxTextStr, messageBoxTitle, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     await _modInstaller.Install();
                 }

@@ -275,12 +275,9 @@ namespace LantaDor.ViewModels
       	
         private async Task ReceiveChat()
 		{
-			ServerChatMessage[] rCahat;
-				
 			try
 			{
-				rCahat = await Server.GetNewChatMessages();
-				List<ServerChatMessage> messages = rCahat.ToList();
+				List<ServerChatMessage> messages = (await Server.GetNewChatMessages()).ToList();
 				if (messages.Count > 0)
 				{
 					if (messages.Count > 100)
@@ -325,9 +322,9 @@ namespace LantaDor.ViewModels
             
             // Sorting and model creation run off the UI thread. Players in a game come first, open
             // games are ordered by map, and running games are ordered longest first.
-            List<ClientModel> dummyPlayers = lobbyInfo.onlinePlayers.OrderByDescending(p => p.inGame).Select(x => new ClientModel(x)).ToList();
-            List<OpenGameModel> dummyOpenGames = lobbyInfo.openGames.OrderBy(p => p.map).Select(x => new OpenGameModel(x)).ToList();
-            List<OnlineGameModel> dummyOnlineGames = lobbyInfo.gamesInProcess.OrderByDescending(p => p.gameTime).Select(x => new OnlineGameModel(x)).ToList();
+            List<ClientModel> players = lobbyInfo.onlinePlayers.OrderByDescending(p => p.inGame).Select(x => new ClientModel(x)).ToList();
+            List<OpenGameModel> openGames = lobbyInfo.openGames.OrderBy(p => p.map).Select(x => new OpenGameModel(x)).ToList();
+            List<OnlineGameModel> onlineGames = lobbyInfo.gamesInProcess.OrderByDescending(p => p.gameTime).Select(x => new OnlineGameModel(x)).ToList();
 
             // Counts come from the raw arrays, and the lists are merged with UpdateData rather
             // than replaced, so bound views keep their collections.
@@ -337,9 +334,9 @@ namespace LantaDor.ViewModels
                 OpenGamesCount = lobbyInfo.openGames.Length;
                 OnlineGamesCount = lobbyInfo.gamesInProcess.Length;
 
-                PlayerList.UpdateData(dummyPlayers);
-                OpenGamesList.UpdateData(dummyOpenGames);
-                OnlineGamesList.UpdateData(dummyOnlineGames);
+                PlayerList.UpdateData(players);
+                OpenGamesList.UpdateData(openGames);
+                OnlineGamesList.UpdateData(onlineGames);
             });
         }
 
@@ -532,8 +529,8 @@ namespace LantaDor.ViewModels
             {
                 // Every process named SSStats is closed before launch. A failure is only logged,
                 // and the launch continues.
-                Process[] proccist = Process.GetProcessesByName("SSStats");
-                foreach (var proc in proccist)
+                Process[] processes = Process.GetProcessesByName("SSStats");
+                foreach (var proc in processes)
                 {
                     proc.Kill();
                 }

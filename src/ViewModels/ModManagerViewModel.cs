@@ -79,7 +79,7 @@ namespace LantaDor.ViewModels
             }
         }
 
-        private string _modName { get; set; }
+        private string _modName;
 
         public string ModName
         {
@@ -186,8 +186,8 @@ namespace LantaDor.ViewModels
             // The list index is captured before the await so the refreshed model can be written
             // back to the same slot; if the model is not in ModList, IndexOf returns -1 and the
             // indexer throws outside the try.
-            int modId = ModList.IndexOf((ModModel)model);
-            ModModel modModel = ModList[modId];
+            int index = ModList.IndexOf((ModModel)model);
+            ModModel modModel = ModList[index];
             string installPath = CurrentPath.TrimEnd('\\') + @"\" + Constants.MapPath;
             try
             {
@@ -201,7 +201,7 @@ namespace LantaDor.ViewModels
                 installedMods = new ModFinder().FindMods(installPath);
                 // Replacing the slot, rather than changing the existing item, raises a collection
                 // Replace so the bound row picks up the new button captions.
-                ModList[modId] = await this.VerifyModInstallation(modModel);
+                ModList[index] = await this.VerifyModInstallation(modModel);
             }
             catch (Exception e)
             {
@@ -214,8 +214,8 @@ namespace LantaDor.ViewModels
         private async void UninstallMod(object model)
         {
 #pragma warning disable 4014
-            int modId = ModList.IndexOf((ModModel)model);
-            ModModel modModel = ModList[modId];
+            int index = ModList.IndexOf((ModModel)model);
+            ModModel modModel = ModList[index];
             string installPath = CurrentPath.TrimEnd('\\') + @"\" + Constants.MapPath;
             try
             {
@@ -238,7 +238,7 @@ namespace LantaDor.ViewModels
                 installedMods = new ModFinder().FindMods(installPath);
                 // Runs even when Uninstall threw, so the row is always re-verified and shows the
                 // real state of the game folder afterwards.
-                ModList[modId] = await this.VerifyModInstallation(modModel);
+                ModList[index] = await this.VerifyModInstallation(modModel);
             }
             catch (Exception e)
             {
